@@ -19,14 +19,7 @@ internal sealed class DatabaseConnectionService
 
         try
         {
-            DbConnection dbConnection = connection.DbType switch
-            {
-                "Sqlite" => OpenSqlite(connection),
-                "MySql" => OpenMySql(connection),
-                "Postgres" => OpenPostgres(connection),
-                "SqlServer" => OpenSqlServer(connection),
-                _ => throw new InvalidOperationException(LocalizationService.Tr("Errors.UnsupportedDatabaseType"))
-            };
+            DbConnection dbConnection = CreateConnection(connection);
 
             using var connectionToTest = dbConnection;
             await connectionToTest.OpenAsync();
@@ -37,6 +30,16 @@ internal sealed class DatabaseConnectionService
             return ConnectionTestResult.Failure(ex.Message);
         }
     }
+
+    /// <summary>Creates the unopened connection for the connection's type, checking its fields.</summary>
+    internal static DbConnection CreateConnection(ConnectionInfo connection) => connection.DbType switch
+    {
+        "Sqlite" => OpenSqlite(connection),
+        "MySql" => OpenMySql(connection),
+        "Postgres" => OpenPostgres(connection),
+        "SqlServer" => OpenSqlServer(connection),
+        _ => throw new InvalidOperationException(LocalizationService.Tr("Errors.UnsupportedDatabaseType"))
+    };
 
     private static SqliteConnection OpenSqlite(ConnectionInfo connection)
     {
@@ -58,7 +61,8 @@ internal sealed class DatabaseConnectionService
             UserID = connection.Username,
             Password = connection.Password,
             Database = connection.Database,
-            AllowUserVariables = true
+            AllowUserVariables = true,
+            AllowLoadLocalInfile = true
         };
 
         return new MySqlConnection(builder.ConnectionString);

@@ -2,6 +2,7 @@ using PelreZo.DatabaseUtility.Gui.Components;
 using PelreZo.DatabaseUtility.Gui.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 
 namespace PelreZo.DatabaseUtility.Gui.Pages;
 
@@ -103,6 +104,13 @@ public class RestoreDataPage : BasePage
         builder.AddComponentParameter(11, "Subtitle", "Pages.Restore.Destination.Subtitle");
         builder.AddComponentParameter(12, "IsDestination", true);
         builder.CloseComponent();
+
+        builder.OpenElement(13, "button");
+        builder.AddAttribute(14, "class", "button");
+        builder.AddAttribute(15, "type", "button");
+        builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, TestDestination));
+        builder.AddContent(17, PelreZo.DatabaseUtility.Services.LocalizationService.Tr("Actions.TestConnection"));
+        builder.CloseElement();
 
         builder.CloseElement();
     }
