@@ -29,7 +29,7 @@ public class UiTests : BunitContext
         _layout.WaitForAssertion(() => Assert.Equal(title, _layout.Find(".dialog h2").TextContent), TimeSpan.FromSeconds(20));
 
     [Fact]
-    public void ActionButtonCreatesASqliteDatabaseAndAsksBeforeRecreating()
+    public async Task ActionButtonCreatesASqliteDatabaseAndAsksBeforeRecreating()
     {
         var path = TestDatabases.New("Sqlite").SqlitePath;
         _layout.Find("select").Change("Sqlite");
@@ -39,7 +39,7 @@ public class UiTests : BunitContext
 
         WaitForDialog("Success");
         Assert.Contains(path, _layout.Find(".dialog-message").TextContent);
-        Assert.Equal(0L, Convert.ToInt64(TestDatabases.ScalarAsync(TestDatabases.Sqlite(path), "SELECT COUNT(*) FROM users").Result));
+        Assert.Equal(0L, Convert.ToInt64(await TestDatabases.ScalarAsync(TestDatabases.Sqlite(path), "SELECT COUNT(*) FROM users")));
         _layout.Find(".dialog button").Click();
 
         _layout.Find("footer button").Click();
