@@ -57,7 +57,9 @@ public class MigrationTests
         Assert.True((await CopyAsync(seed, postgres)).IsSuccess);
         var backupFile = Path.ChangeExtension(TestDatabases.New("Sqlite").SqlitePath, ".sqlite");
 
-        var backup = await new DatabaseBackupService().BackupAsync(postgres, backupFile, TestDatabases.NoProgress);
+        var backupService = new DatabaseBackupService();
+        await backupService.BackupAsync(postgres, backupFile, TestDatabases.NoProgress);
+        var backup = await backupService.BackupAsync(postgres, backupFile, TestDatabases.NoProgress);
 
         Assert.True(backup.IsSuccess, backup.Message);
         await AssertSameRowsAsync(seed, TestDatabases.Sqlite(backupFile));

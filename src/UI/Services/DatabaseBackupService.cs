@@ -92,6 +92,7 @@ internal sealed class DatabaseBackupService
         if (File.Exists(backupFilePath))
         {
             await reportProgress(LocalizationService.Tr("Progress.RemovingPreviousBackupFile"), 4);
+            SqliteConnection.ClearAllPools();
             File.Delete(backupFilePath);
         }
 

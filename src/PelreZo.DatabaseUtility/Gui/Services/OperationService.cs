@@ -42,16 +42,16 @@ public sealed class OperationService
 
     public Task<bool> ConfirmAsync(string title, string message, string confirmLabel, string cancelLabel)
     {
-        _confirmation = new TaskCompletionSource<bool>();
-        var confirmation = _confirmation.Task;
         Show(title, message, null, null, confirmLabel, cancelLabel);
-        return confirmation;
+        _confirmation = new TaskCompletionSource<bool>();
+        return _confirmation.Task;
     }
 
     /// <summary>Closes what is shown; a question is answered with <paramref name="confirmed"/>.</summary>
     public void Close(bool confirmed = false)
     {
         var confirmation = _confirmation;
+        _confirmation = null;
         Show(null, string.Empty, null, null);
         confirmation?.TrySetResult(confirmed);
     }
@@ -59,7 +59,6 @@ public sealed class OperationService
     private void Show(string? title, string message, int? percent, bool? isSuccess,
         string? confirmLabel = null, string? cancelLabel = null)
     {
-        _confirmation = confirmLabel == null ? null : _confirmation;
         Title = title;
         Message = message;
         Percent = percent;
