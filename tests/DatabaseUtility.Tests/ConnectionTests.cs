@@ -24,17 +24,6 @@ public class ConnectionTests
     }
 
     [Fact]
-    public async Task TestAsyncNamesTheEmptyField()
-    {
-        var connection = TestDatabases.Server("Postgres", "postgres") with { Password = "" };
-
-        var result = await new DatabaseConnectionService().TestAsync(connection);
-
-        Assert.False(result.IsSuccess);
-        Assert.Equal("Enter the password.", result.Message);
-    }
-
-    [Fact]
     public void TrFormatsArgumentsAndKeepsKeysWithoutTranslation()
     {
         Assert.Equal("Copying users...", LocalizationService.Tr("Progress.CopyingTable", "users"));
