@@ -64,6 +64,7 @@ internal sealed class DatabaseMigrationService
                 total += await CountRowsAsync(sourceConnection, sourceType, table);
 
             long copied = 0;
+            int Percent() => 5 + (int)(95 * copied / Math.Max(total, 1));
             foreach (var table in tables)
             {
                 var step = LocalizationService.Tr("Progress.CopyingTable", table);
@@ -80,11 +81,11 @@ internal sealed class DatabaseMigrationService
                     RowProgress = async rows =>
                     {
                         copied += rows;
-                        await reportProgress(step, 5 + (int)(95 * copied / Math.Max(total, 1)));
+                        await reportProgress(step, Percent());
                     }
                 };
 
-                await reportProgress(step, 5 + (int)(95 * copied / Math.Max(total, 1)));
+                await reportProgress(step, Percent());
                 await DatabaseMigratorRegistry.TableMigrators.First(m => m.CanHandle(context)).CopyAsync(context);
             }
 
