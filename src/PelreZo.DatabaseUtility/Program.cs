@@ -18,7 +18,7 @@ public sealed class Program
 
         appBuilder.Services.AddSingleton<IPhotinoWindowService, PhotinoWindowService>();
         appBuilder.Services.AddSingleton<IFileDialogService, PhotinoFileDialogService>();
-        appBuilder.Services.AddSingleton<PelreZo.DatabaseUtility.Gui.Services.OperationService>();
+        appBuilder.Services.AddSingleton<OperationService>();
         appBuilder.Services.AddSingleton<Services.DatabaseConnectionService>();
         appBuilder.Services.AddSingleton<Services.DatabaseInitializationService>();
         appBuilder.Services.AddSingleton<Services.DatabaseMigrationService>();

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using PelreZo.DatabaseUtility.Services;
 
 namespace PelreZo.DatabaseUtility.Gui.Components;
 
@@ -25,8 +26,8 @@ public class CardComponent : ComponentBase
     
     protected override void OnInitialized()
     {
-        _title = PelreZo.DatabaseUtility.Services.LocalizationService.Tr(Title);
-        _subtitle = PelreZo.DatabaseUtility.Services.LocalizationService.Tr(Subtitle);
+        _title = LocalizationService.Tr(Title);
+        _subtitle = LocalizationService.Tr(Subtitle);
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

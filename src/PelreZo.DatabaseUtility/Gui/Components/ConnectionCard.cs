@@ -2,6 +2,8 @@ using PelreZo.DatabaseUtility.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using PelreZo.DatabaseUtility.Gui.Services;
+using PelreZo.DatabaseUtility.Services;
 
 namespace PelreZo.DatabaseUtility.Gui.Components;
 
@@ -10,7 +12,7 @@ namespace PelreZo.DatabaseUtility.Gui.Components;
 /// </summary>
 public class ConnectionCard : ComponentBase
 {
-    [Inject] private PelreZo.DatabaseUtility.Gui.Services.IFileDialogService FileDialogs { get; set; } = null!;
+    [Inject] private IFileDialogService FileDialogs { get; set; } = null!;
 
     private readonly string _typeId = $"db-type-{Guid.NewGuid():N}";
     private readonly string _pathId = $"db-path-{Guid.NewGuid():N}";
@@ -86,13 +88,13 @@ public class ConnectionCard : ComponentBase
         if (IsDestination)
         {
             selected = await FileDialogs.ShowSaveFileDialogAsync(
-                PelreZo.DatabaseUtility.Services.LocalizationService.Tr("Pickers.SelectDestinationSqliteFile"),
+                Tr("Pickers.SelectDestinationSqliteFile"),
                 "PelreZo.sqlite", null, filters);
         }
         else
         {
             var selections = await FileDialogs.ShowOpenFileDialogAsync(
-                PelreZo.DatabaseUtility.Services.LocalizationService.Tr("Pickers.SelectSqliteFile"), false, null, filters);
+                Tr("Pickers.SelectSqliteFile"), false, null, filters);
             selected = selections?.FirstOrDefault();
         }
 
@@ -100,7 +102,7 @@ public class ConnectionCard : ComponentBase
             Info.SqlitePath = selected;
     }
 
-    private static string Tr(string key) => PelreZo.DatabaseUtility.Services.LocalizationService.Tr(key);
+    private static string Tr(string key) => LocalizationService.Tr(key);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

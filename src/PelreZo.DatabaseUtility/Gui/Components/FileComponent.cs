@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using PelreZo.DatabaseUtility.Gui.Services;
+using PelreZo.DatabaseUtility.Services;
 
 namespace PelreZo.DatabaseUtility.Gui.Components;
 
@@ -9,7 +11,7 @@ namespace PelreZo.DatabaseUtility.Gui.Components;
 /// </summary>
 public class FileComponent : ComponentBase
 {
-    [Inject] private PelreZo.DatabaseUtility.Gui.Services.IFileDialogService FileDialogs { get; set; } = null!;
+    [Inject] private IFileDialogService FileDialogs { get; set; } = null!;
 
     private readonly string _pathId = $"file-path-{Guid.NewGuid():N}";
 
@@ -27,7 +29,7 @@ public class FileComponent : ComponentBase
     /// <summary>Gets or sets whether browsing asks for a file to write rather than one to read.</summary>
     [Parameter] public bool IsSaveDialog { get; set; } = true;
 
-    private static string Tr(string key) => PelreZo.DatabaseUtility.Services.LocalizationService.Tr(key);
+    private static string Tr(string key) => LocalizationService.Tr(key);
 
     private Task SetValue(string? value)
     {

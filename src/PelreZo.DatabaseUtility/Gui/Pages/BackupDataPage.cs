@@ -50,7 +50,7 @@ public partial class BackupDataPage : BasePage
 
         if (string.IsNullOrWhiteSpace(_backupPath))
         {
-            Operations.ShowMessage("Titles.Backup", DatabaseUtility.Services.LocalizationService.Tr("Errors.BackupPathRequired"));
+            Operations.ShowMessage("Titles.Backup", LocalizationService.Tr("Errors.BackupPathRequired"));
             return;
         }
 

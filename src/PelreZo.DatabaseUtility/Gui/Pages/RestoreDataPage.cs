@@ -1,5 +1,7 @@
 using PelreZo.DatabaseUtility.Gui.Components;
 using PelreZo.DatabaseUtility.Gui.Services;
+using PelreZo.DatabaseUtility.Models;
+using PelreZo.DatabaseUtility.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -16,13 +18,13 @@ public class RestoreDataPage : BasePage
 
     [Inject] private IFileDialogService FileDialogs { get; set; } = null!;
 
-    [Inject] private PelreZo.DatabaseUtility.Services.DatabaseConnectionService ConnectionService { get; set; } = null!;
+    [Inject] private DatabaseConnectionService ConnectionService { get; set; } = null!;
 
-    [Inject] private PelreZo.DatabaseUtility.Services.DatabaseRestoreService RestoreService { get; set; } = null!;
+    [Inject] private DatabaseRestoreService RestoreService { get; set; } = null!;
 
     private string _restorePath = string.Empty;
     private bool _busy;
-    private readonly PelreZo.DatabaseUtility.Models.ConnectionInfo _destination = new()
+    private readonly ConnectionInfo _destination = new()
     {
         DbType = "MySql",
         Database = "PelreZo",
@@ -45,7 +47,7 @@ public class RestoreDataPage : BasePage
 
         if (string.IsNullOrWhiteSpace(_restorePath) || !File.Exists(_restorePath))
         {
-            Operations.ShowMessage("Titles.RestoreValidation", PelreZo.DatabaseUtility.Services.LocalizationService.Tr(
+            Operations.ShowMessage("Titles.RestoreValidation", LocalizationService.Tr(
                 "Errors.RestoreFileNotFound"));
             return;
         }
@@ -109,7 +111,7 @@ public class RestoreDataPage : BasePage
         builder.AddAttribute(14, "class", "button");
         builder.AddAttribute(15, "type", "button");
         builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, TestDestination));
-        builder.AddContent(17, PelreZo.DatabaseUtility.Services.LocalizationService.Tr("Actions.TestConnection"));
+        builder.AddContent(17, LocalizationService.Tr("Actions.TestConnection"));
         builder.CloseElement();
 
         builder.CloseElement();
