@@ -1,5 +1,4 @@
 using System.Data.Common;
-using PelreZo.DatabaseUtility.Gui.Services;
 using PelreZo.DatabaseUtility.Models;
 using Microsoft.Data.Sqlite;
 using MySqlConnector;
@@ -19,9 +18,7 @@ internal sealed class DatabaseConnectionService
 
         try
         {
-            DbConnection dbConnection = CreateConnection(connection);
-
-            using var connectionToTest = dbConnection;
+            using var connectionToTest = CreateConnection(connection);
             await connectionToTest.OpenAsync();
             return ConnectionTestResult.Success(LocalizationService.Tr("Messages.ConnectionSuccessful"));
         }
@@ -34,14 +31,14 @@ internal sealed class DatabaseConnectionService
     /// <summary>Creates the unopened connection for the connection's type, checking its fields.</summary>
     internal static DbConnection CreateConnection(ConnectionInfo connection) => connection.DbType switch
     {
-        "Sqlite" => OpenSqlite(connection),
-        "MySql" => OpenMySql(connection),
-        "Postgres" => OpenPostgres(connection),
-        "SqlServer" => OpenSqlServer(connection),
+        "Sqlite" => CreateSqliteConnection(connection),
+        "MySql" => CreateMySqlConnection(connection),
+        "Postgres" => CreatePostgresConnection(connection),
+        "SqlServer" => CreateSqlServerConnection(connection),
         _ => throw new InvalidOperationException(LocalizationService.Tr("Errors.UnsupportedDatabaseType"))
     };
 
-    private static SqliteConnection OpenSqlite(ConnectionInfo connection)
+    private static SqliteConnection CreateSqliteConnection(ConnectionInfo connection)
     {
         if (string.IsNullOrWhiteSpace(connection.SqlitePath))
         {
@@ -51,7 +48,7 @@ internal sealed class DatabaseConnectionService
         return new SqliteConnection($"Data Source={Path.GetFullPath(connection.SqlitePath)};");
     }
 
-    private static MySqlConnection OpenMySql(ConnectionInfo connection)
+    private static MySqlConnection CreateMySqlConnection(ConnectionInfo connection)
     {
         ValidateServerConnection(connection);
         var builder = new MySqlConnectionStringBuilder
@@ -68,7 +65,7 @@ internal sealed class DatabaseConnectionService
         return new MySqlConnection(builder.ConnectionString);
     }
 
-    private static NpgsqlConnection OpenPostgres(ConnectionInfo connection)
+    private static NpgsqlConnection CreatePostgresConnection(ConnectionInfo connection)
     {
         ValidateServerConnection(connection);
         var builder = new NpgsqlConnectionStringBuilder
@@ -82,7 +79,7 @@ internal sealed class DatabaseConnectionService
         return new NpgsqlConnection(builder.ConnectionString);
     }
 
-    private static SqlConnection OpenSqlServer(ConnectionInfo connection)
+    private static SqlConnection CreateSqlServerConnection(ConnectionInfo connection)
     {
         ValidateServerConnection(connection);
         var builder = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder
