@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace PelreZo.DatabaseUtility.Services;
 
 internal static class DatabaseMigratorRegistry

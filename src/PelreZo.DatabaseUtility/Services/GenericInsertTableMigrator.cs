@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Text;
 
 namespace PelreZo.DatabaseUtility.Services;
 
@@ -22,7 +23,7 @@ internal sealed class GenericInsertTableMigrator : ITableDataMigrator
 
         string quotedTable = DatabaseMigrationService.QuoteIdentifier(context.DestinationType, context.Table);
         string columnList = string.Join(",", context.Columns.Select(c => DatabaseMigrationService.QuoteIdentifier(context.DestinationType, c)));
-        var insertSql = new System.Text.StringBuilder();
+        var insertSql = new StringBuilder();
         insertSql.Append("INSERT INTO ");
         insertSql.Append(quotedTable);
         insertSql.Append(" (");
