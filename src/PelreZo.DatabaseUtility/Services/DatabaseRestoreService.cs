@@ -1,4 +1,3 @@
-using System.Data.Common;
 using PelreZo.DatabaseUtility.Models;
 using Microsoft.Data.Sqlite;
 
@@ -112,10 +111,10 @@ internal sealed class DatabaseRestoreService
             foreach (string tableName in tableNames)
             {
                 string escapedTableName = tableName.Replace("\"", "\"\"");
-                await using var tablesCmd = connection.CreateCommand();
-                tablesCmd.CommandText = $"SELECT 1 FROM \"{escapedTableName}\" LIMIT 1;";
+                await using var rowCmd = connection.CreateCommand();
+                rowCmd.CommandText = $"SELECT 1 FROM \"{escapedTableName}\" LIMIT 1;";
 
-                object? scalar = await tablesCmd.ExecuteScalarAsync();
+                object? scalar = await rowCmd.ExecuteScalarAsync();
                 if (scalar != null && scalar != DBNull.Value)
                     return true;
             }
