@@ -81,7 +81,7 @@ internal sealed class PostgresTableMigrator : ITableDataMigrator
         int commitBatchSize,
         Func<int, Task> rowProgress,
         IReadOnlyDictionary<string, string> destinationColumnTypes) =>
-        CopyReaderBinaryAsync(
+        CopyReaderTextAsync(
             sourceReader,
             destinationConnection,
             quotedTable,
@@ -107,7 +107,7 @@ internal sealed class PostgresTableMigrator : ITableDataMigrator
         await using NpgsqlDataReader sourceReader =
             await sourceCmd.ExecuteReaderAsync(CommandBehavior.SequentialAccess);
 
-        return await CopyReaderBinaryAsync(
+        return await CopyReaderTextAsync(
             sourceReader,
             destinationConnection,
             quotedTable,
@@ -128,7 +128,7 @@ internal sealed class PostgresTableMigrator : ITableDataMigrator
         int commitBatchSize,
         Func<int, Task> rowProgress,
         IReadOnlyDictionary<string, string> destinationColumnTypes) =>
-        CopyReaderBinaryAsync(
+        CopyReaderTextAsync(
             sourceReader,
             destinationConnection,
             quotedTable,
@@ -139,7 +139,7 @@ internal sealed class PostgresTableMigrator : ITableDataMigrator
             rowProgress,
             destinationColumnTypes);
 
-    private static async Task<long> CopyReaderBinaryAsync(
+    private static async Task<long> CopyReaderTextAsync(
         DbDataReader sourceReader,
         NpgsqlConnection destinationConnection,
         string quotedTable,
